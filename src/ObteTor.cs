@@ -457,8 +457,8 @@ namespace Garranix.Classes
             command.CommandTimeout = 3600;
 
             object obj = command.ExecuteScalar();
-            // Returns null when the query produces no rows.
-            if (obj == null)
+            // Returns null when the query produces no rows, or a NULL value (DBNull).
+            if (obj == null || obj is DBNull)
             {
                 return null;
             }
