@@ -369,9 +369,9 @@ namespace Garranix.Classes
                 var groupPrincipal = GroupPrincipal.FindByIdentity(ctx, sGroup);
                 if (groupPrincipal == null)
                 {
-                    // The first group that cannot be found ends the whole method, so groups after
-                    // it in the sequence are not processed.
-                    return;
+                    // A group that cannot be found is skipped; the groups after it in the
+                    // sequence are still processed.
+                    continue;
                 }
                 TheLog.WriteLine("Adding {0} to group {1}", sUser, sGroup);
                 try
