@@ -6,19 +6,7 @@ using System.Linq;
 using Xunit;
 
 namespace Garranix.Classes.Tests {
-    public class DatabaseTests : IDisposable {
-        private readonly SqlServerFixture _server = new SqlServerFixture();
-        private readonly SqlConnection _sqlConn;
-
-        public DatabaseTests() {
-            _sqlConn = _server.Connect();
-        }
-
-        public void Dispose() {
-            _sqlConn.Close();
-            _server.Dispose();
-        }
-
+    public class DatabaseTests : ServerTests {
         private string DataFile(string sName) {
             return Path.Combine(_server.DataFolder, sName);
         }

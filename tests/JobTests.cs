@@ -3,19 +3,7 @@ using System.Data.SqlClient;
 using Xunit;
 
 namespace Garranix.Classes.Tests {
-    public class JobTests : IDisposable {
-        private readonly SqlServerFixture _server = new SqlServerFixture();
-        private readonly SqlConnection _sqlConn;
-
-        public JobTests() {
-            _sqlConn = _server.Connect();
-        }
-
-        public void Dispose() {
-            _sqlConn.Close();
-            _server.Dispose();
-        }
-
+    public class JobTests : ServerTests {
         [Fact]
         public void JobIsFoundReadEnabledStartedAndDeleted() {
             Assert.True(ObteTor.RunSQLScript("jobs",

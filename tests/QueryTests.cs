@@ -5,19 +5,7 @@ using System.IO;
 using Xunit;
 
 namespace Garranix.Classes.Tests {
-    public class QueryTests : IDisposable {
-        private readonly SqlServerFixture _server = new SqlServerFixture();
-        private readonly SqlConnection _sqlConn;
-
-        public QueryTests() {
-            _sqlConn = _server.Connect();
-        }
-
-        public void Dispose() {
-            _sqlConn.Close();
-            _server.Dispose();
-        }
-
+    public class QueryTests : ServerTests {
         [Fact]
         public void RunSQLQueryGivesTheFirstCell() {
             Assert.Equal("master", ObteTor.RunSQLQuery("select name from master..sysdatabases order by dbid", _sqlConn));

@@ -46,4 +46,21 @@ namespace Garranix.Classes.Tests {
             Directory.Delete(DataFolder, true);
         }
     }
+
+    /// <summary>
+    /// A test with a stand-in of its own and an open connection to it.
+    /// </summary>
+    public abstract class ServerTests : IDisposable {
+        protected readonly SqlServerFixture _server = new SqlServerFixture();
+        protected readonly SqlConnection _sqlConn;
+
+        protected ServerTests() {
+            _sqlConn = _server.Connect();
+        }
+
+        public void Dispose() {
+            _sqlConn.Close();
+            _server.Dispose();
+        }
+    }
 }
