@@ -47,6 +47,7 @@ static class SqlServer {
     static SqliteConnection db;
     static string sDataFolder;
     static string[] aProperties = { "11.0.7001.0", "SP4", "Express Edition" };
+    static Version version;
     static int nLastSpid = 50;
 
     class Table {
@@ -66,6 +67,7 @@ static class SqlServer {
         Directory.CreateDirectory(sDataFolder);
         for (int i = 2; i < args.Length && i < 5; i++)
             aProperties[i - 2] = args[i];
+        version = new Version(aProperties[0]);
 
         db = new SqliteConnection("Data Source=:memory:");
         db.Open();
@@ -102,10 +104,11 @@ static class SqlServer {
                         Done(w, 0xFD, 0x20, 0);
                     else {
                         Query("update master.sysprocesses set status = 'runnable' where spid = @p0", nSpid);
-                        if (nType == 0x01 && Batch(w, Encoding.Unicode.GetString(payload, Headers(payload), payload.Length - Headers(payload)), new List<Param> { spid }, 0xFD))
-                            Done(w, 0xFD, 0, 0);
-                        else if (nType == 0x01)
-                            Done(w, 0xFD, 0x02, 0);
+                        if (nType == 0x01) {
+                            int nStart = Headers(payload);
+                            bool bDone = Batch(w, Encoding.Unicode.GetString(payload, nStart, payload.Length - nStart), new List<Param> { spid }, 0xFD);
+                            Done(w, 0xFD, (ushort) (bDone ? 0 : 0x02), 0);
+                        }
                         else if (nType == 0x03)
                             Rpc(w, payload, spid);
                         Query("update master.sysprocesses set status = 'sleeping' where spid = @p0", nSpid);
@@ -167,7 +170,6 @@ static class SqlServer {
     }
 
     static void PreLogin(BinaryWriter w) {
-        Version version = new Version(aProperties[0]);
         // VERSION, ENCRYPTION (not supported), INSTOPT and MARS, then the terminator.
         byte[][] options = {
             new byte[] { (byte) version.Major, (byte) version.Minor, (byte) (version.Build >> 8), (byte) version.Build, 0, 0 },
@@ -193,7 +195,6 @@ static class SqlServer {
         EnvChange(w, 1, Unicode(sDatabase, 1), Unicode("master", 1));
         EnvChange(w, 7, new byte[] { 5 }.Concat(Collation).ToArray(), new byte[] { 0 });
 
-        Version version = new Version(aProperties[0]);
         byte[] name = Unicode("SQL Server stand-in", 1);
         w.Write((byte) 0xAD);
         w.Write((ushort) (1 + 4 + name.Length + 4));
@@ -493,8 +494,9 @@ static class SqlServer {
         if (Query("select dbid from master.sysdatabases where name = @p0", sName).Rows.Count > 0)
             throw new Exception("Database '" + sName + "' already exists.");
         Query("insert into master.sysdatabases (name) values (@p0)", sName);
+        long nDbId = DatabaseId(sName);
         foreach (string sFile in files)
-            Query(Rewrite("insert into master.sysaltfiles (dbid, filename, groupid) values (DB_ID(@p0), @p1, @p2)"), sName, sFile, sFile.EndsWith(".ldf", StringComparison.OrdinalIgnoreCase) ? 0 : 1);
+            Query("insert into master.sysaltfiles (dbid, filename, groupid) values (@p0, @p1, @p2)", nDbId, sFile, sFile.EndsWith(".ldf", StringComparison.OrdinalIgnoreCase) ? 0 : 1);
     }
 
     // ---- procedures ----
