@@ -833,7 +833,7 @@ namespace Garranix.Classes
                     return false;
                 }
 
-                string sCommand = file.OpenText().ReadToEnd();
+                string sCommand = File.ReadAllText(file.FullName);
                 SqlCommand command = new SqlCommand(sCommand, sqlConn);
                 command.CommandTimeout = 3600;
                 command.ExecuteNonQuery();

@@ -104,7 +104,7 @@ namespace Garranix.Classes{
                     next_run_time = SafeParser.ToInt(objReader["next_run_time"], -1);
                     next_run_schedule_id = SafeParser.ToInt(objReader["next_run_schedule_id"], -1);
                     current_execution_step = objReader["current_execution_step"] as string;
-                    current_retry_attempt = objReader["current_retry_attempt"] as string;
+                    current_retry_attempt = objReader["current_retry_attempt"].ToString();
                     has_step = SafeParser.ToInt(objReader["has_step"], -1);
                     has_schedule = SafeParser.ToInt(objReader["has_schedule"], -1);
                     has_target = SafeParser.ToInt(objReader["has_target"], -1);
@@ -166,9 +166,9 @@ namespace Garranix.Classes{
                 // wait 10 seconds
                 System.Threading.Thread.Sleep(10000);
 
-                // The refresh result is ignored. If it fails, the status fields keep their last
-                // values, so the loop runs on until a timeout.
-                RefreshJobInfo();
+                // A failed refresh leaves only stale status fields, so the wait ends as failed.
+                if (!RefreshJobInfo())
+                    return false;
 
                 // idle and either finished or not yet started?
                 if (current_execution_status == SQLJobStatus.Idle && last_run_outcome != SQLJobLastRunStatus.Unknown) {

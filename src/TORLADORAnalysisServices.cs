@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 
@@ -27,14 +28,14 @@ namespace Garranix.Classes{
         /// </summary>
         public double TotalMemoryLimit {
             get { return SafeParser.ToDouble(XmlEditor.GetValue(_xmldoc, "/ConfigurationSettings/Memory/TotalMemoryLimit")) ?? -1; }
-            set { XmlEditor.SetValue(_xmldoc, "/ConfigurationSettings/Memory/TotalMemoryLimit", value + ""); }
+            set { XmlEditor.SetValue(_xmldoc, "/ConfigurationSettings/Memory/TotalMemoryLimit", value.ToString(CultureInfo.InvariantCulture)); }
         }
 
 
         public double LowMemoryLimit
         {
             get { return SafeParser.ToDouble(XmlEditor.GetValue(_xmldoc, "/ConfigurationSettings/Memory/LowMemoryLimit")) ?? -1; }
-            set { XmlEditor.SetValue(_xmldoc, "/ConfigurationSettings/Memory/LowMemoryLimit", value + ""); }
+            set { XmlEditor.SetValue(_xmldoc, "/ConfigurationSettings/Memory/LowMemoryLimit", value.ToString(CultureInfo.InvariantCulture)); }
         }
 
         /// <summary>

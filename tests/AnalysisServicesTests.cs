@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace Garranix.Classes.Tests {
@@ -22,7 +24,15 @@ namespace Garranix.Classes.Tests {
                     Assert.Equal(80, olap.TotalMemoryLimit);
                     Assert.Equal(-1, olap.LowMemoryLimit);
 
-                    olap.TotalMemoryLimit = 65.5;
+                    // The file keeps its numbers in the invariant form, whatever the culture.
+                    CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+                    Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                    try {
+                        olap.TotalMemoryLimit = 65.5;
+                    }
+                    finally {
+                        Thread.CurrentThread.CurrentCulture = culture;
+                    }
                     olap.LowMemoryLimit = 40;
                     Assert.Equal(80, new TORLADORAnalysisServices("olaptest").TotalMemoryLimit);
                     olap.Apply();
