@@ -44,8 +44,7 @@ namespace Garranix.Classes
             string[] split = sDataSourceLower.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
             // An instance is returned only when there are exactly two parts. "srv" gives "", which
             // the service helpers treat as the default instance.
-            string sInstance = (split.Length == 2) ? split[1] : "";
-            return sInstance;
+            return (split.Length == 2) ? split[1] : "";
         }
 
         public static bool StartServerService(string sInstance, bool bWait)
@@ -330,11 +329,11 @@ namespace Garranix.Classes
         /// <returns>Returns true if the job exists, or fals if it doesn't exist.</returns>
         public static bool JobExists(string sJobName, SqlConnection sqlConnection)
         {
-            string jobExists = RunSQLQuery(string.Format(
+            string sJobId = RunSQLQuery(string.Format(
                 "SELECT job_id FROM msdb.dbo.sysjobs " +
                 "WHERE (name = N'{0}')", EscapeSqlString(sJobName)), sqlConnection);
             // A null result means no row, i.e. no job with that name.
-            return (jobExists != null);
+            return (sJobId != null);
         }
 
         /// <summary>
@@ -605,11 +604,10 @@ namespace Garranix.Classes
                     connectionString = "Connection Timeout=60;Data Source=" + sDataSource + "; Initial Catalog=master; User Id = " + sUserName + "; Password = " + sPassword;
                 }
 
-                SqlConnection ConnectionObject = new SqlConnection(connectionString);
-                using (ConnectionObject)
+                using (SqlConnection sqlConn = new SqlConnection(connectionString))
                 {
-                    ConnectionObject.Open();
-                    SqlCommand command = ConnectionObject.CreateCommand();
+                    sqlConn.Open();
+                    SqlCommand command = sqlConn.CreateCommand();
                     command.CommandTimeout = 3600;
                     command.CommandText = "select serverproperty('productversion'),serverproperty('productlevel'),serverproperty('edition')";
                     SqlDataReader reader = command.ExecuteReader();
@@ -715,13 +713,12 @@ namespace Garranix.Classes
         {
             try
             {
-                string AgentStatus = null;
-                AgentStatus = GetSQLServer2008AgentStatus(sqlConn);
+                string sAgentStatus = GetSQLServer2008AgentStatus(sqlConn);
 
                 // Returns true only when an agent process row was found and its status is anything
                 // other than "RUNNABLE". A null status (no such process, or the query failed)
                 // gives false.
-                return (AgentStatus != null) && (!AgentStatus.Equals("RUNNABLE", StringComparison.InvariantCultureIgnoreCase));
+                return (sAgentStatus != null) && (!sAgentStatus.Equals("RUNNABLE", StringComparison.InvariantCultureIgnoreCase));
 
             }
             catch (Exception)
@@ -741,16 +738,16 @@ namespace Garranix.Classes
                 string sCommand = "SELECT status FROM MASTER.dbo.sysprocesses WHERE program_name = N'SQLAgent - Generic Refresher'";
                 SqlCommand command = new SqlCommand(sCommand, sqlConn);
                 command.CommandTimeout = 3600;
-                string AgentStatus = (string)command.ExecuteScalar();
-                if (AgentStatus != null)
+                string sAgentStatus = (string)command.ExecuteScalar();
+                if (sAgentStatus != null)
                 {
-                    TheLog.WriteLine("SQL Server Agent status: " + AgentStatus);
+                    TheLog.WriteLine("SQL Server Agent status: " + sAgentStatus);
                 }
                 else
                 {
                     TheLog.WriteLine("SQL Server Agent status: NULL");
                 }
-                return AgentStatus;
+                return sAgentStatus;
             }
             catch (Exception ex)
             {
@@ -799,11 +796,11 @@ namespace Garranix.Classes
                 return true;    // not an error
             }
 
-            DirectoryInfo d = new DirectoryInfo(sDirectory);
-            FileInfo[] Files = d.GetFiles("*.sql");
+            DirectoryInfo directory = new DirectoryInfo(sDirectory);
+            FileInfo[] files = directory.GetFiles("*.sql");
             // alphabetical sort
-            Array.Sort(Files, new FileNameComparer());
-            foreach (FileInfo file in Files)
+            Array.Sort(files, new FileNameComparer());
+            foreach (FileInfo file in files)
             {
                 // Because && short-circuits, once a file fails no later file is executed, and the
                 // result stays false.
@@ -932,8 +929,7 @@ namespace Garranix.Classes
             {
                 // On an exception the list holds the exception text. A non-empty result therefore
                 // always means "not verified clean", whatever the cause.
-                var aRet = new List<string>() { e.ToString() };
-                return aRet;
+                return new List<string>() { e.ToString() };
             }
         }
 
@@ -1133,11 +1129,11 @@ namespace Garranix.Classes
 
             if (subKey != null)
             {
-                var sQueryPathW = subKey.GetValue("Path") as string;
+                var sPath = subKey.GetValue("Path") as string;
                 var sSQLPath = subKey.GetValue("SQLPath") as string;
                 // The "Path" value is used as is. "SQLPath" only serves as a fallback, with "Binn"
                 // appended.
-                if (sQueryPathW != null) return sQueryPathW;
+                if (sPath != null) return sPath;
                 if (sSQLPath != null) { return Path.Combine(sSQLPath, "Binn"); }
             }
             return null;
